@@ -482,7 +482,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
             
             DirectoryInfo di = new DirectoryInfo(path);
             string root = di.Root.Name;
-            if (File.Exists(root + "\\" + ".$CONN_INFO$.$$$")) {
+            if (File.Exists(Path.Combine(root, ".$CONN_INFO$.$$$"))) {
                 return true;
             }
             return false;
