@@ -58,7 +58,7 @@ public class ShellExtensionTests
     public void MenuOffersEntriesByAccessAndLockState()
     {
         string unlocked = fixture.document("unlocked.txt", "0", "true");
-        Assert.Equal("Als PDF öffnen|Objektinformationen|Bearbeiten|Sperren|Entsperren-|Suchen|", popup("menu-unlocked", unlocked));
+        Assert.Equal("Als PDF öffnen|Objektinformationen|Bearbeiten|Sperren|Entsperren-|Suchen|Als Verknüpfung einfügen|", popup("menu-unlocked", unlocked));
         MenuEntry[] items = Helpers.GetMenuItems(Program.query(extension, new string[] { unlocked }).handle);
         Assert.Equal(13, items.Length);
         Assert.Equal(MFMENU.MF_SEPARATOR, items[6].flags);
@@ -67,9 +67,31 @@ public class ShellExtensionTests
         Assert.Equal(MFMENU.MF_SEPARATOR, items[9].flags);
 
         string locked = fixture.document("locked.txt", "1", "true");
-        Assert.Equal("Als PDF öffnen|Objektinformationen|Bearbeiten|Sperren-|Entsperren|Suchen|", popup("menu-locked", locked));
+        Assert.Equal("Als PDF öffnen|Objektinformationen|Bearbeiten|Sperren-|Entsperren|Suchen|Als Verknüpfung einfügen|", popup("menu-locked", locked));
         string readOnly = fixture.document("readonly.txt", "0", "false");
-        Assert.Equal("Als PDF öffnen|Objektinformationen|Bearbeiten-|Sperren-|Entsperren-|Suchen|", popup("menu-readonly", readOnly));
+        Assert.Equal("Als PDF öffnen|Objektinformationen|Bearbeiten-|Sperren-|Entsperren-|Suchen|Als Verknüpfung einfügen|", popup("menu-readonly", readOnly));
+    }
+
+    [Fact]
+    public void MenuForFolderOffersObjectInfoAndEdit()
+    {
+        Assert.Equal("Objektinformationen|Bearbeiten-|Suchen|Als Verknüpfung einfügen|", popup("menu-folder", Path.Combine(fixture.folder, "docs", "sub")));
+    }
+
+    [Fact]
+    public void SideFileWithoutWriteAccessGreysEdit()
+    {
+        Assert.Equal("Als PDF öffnen|Objektinformationen|Bearbeiten-|Sperren-|Entsperren-|Suchen|Als Verknüpfung einfügen|", popup("menu-nowrite", fixture.document("nowrite.txt", "0", null)));
+    }
+
+    [Fact]
+    public void LinkPastesClipboardFilesAsLinks()
+    {
+        string file = fixture.document("link.txt", "0", "true");
+        string[] copied = { fixture.document("copied1.txt", "0", "true"), fixture.document("copied2.txt", "0", "true") };
+        System.Windows.Forms.Clipboard.SetDataObject(new System.Windows.Forms.DataObject(System.Windows.Forms.DataFormats.FileDrop, copied), true);
+        Assert.Contains("clientExecuteCommand=object:link&additionalParams=%26p%3dinputFile%7c%7c" + HttpUtility.UrlEncode(HttpUtility.UrlEncode(file))
+            + "%26p%3dobjectsToLink%7c%7c" + HttpUtility.UrlEncode(HttpUtility.UrlEncode(copied[0] + "?" + copied[1])) + " ", invoke("invoke-link", file, "Als Verknüpfung einfügen"));
     }
 
     [Fact]

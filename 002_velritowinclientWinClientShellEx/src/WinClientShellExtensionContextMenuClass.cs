@@ -231,6 +231,10 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                     
                     Helpers.AppendMenu(hMenuAgceptIt, MFMENU.MF_UNCHECKED, new IntPtr(idCmdFirst + menuIdSearch), getText("velrito.winclient.shellcontextmenu.Search"));
                 }
+                if ((! isMultiple) && isNgfsDrive && ((bool) idents["ClipboardPasteAsLink"])) {
+                    menuIdLink = counter++;
+                    Helpers.AppendMenu(hMenuAgceptIt, MFMENU.MF_UNCHECKED, new IntPtr(idCmdFirst + menuIdLink), getText("velrito.winclient.shellcontextmenu.Link"));
+                }
                 
                 // The separator, popup and second separator are placed at the fixed positions 6, 7
                 // and 9 of Explorer's menu, and only when at least one submenu item was added.
@@ -415,11 +419,8 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                         }
                         else {
                             hasWriteAccess = (bool) objectInfo["hasWriteAccess"];
+                            lockState = int.Parse((string)objectInfo["lockState"]);
                         }
-                        // objectInfo is read here even when it is null, which throws; the outer
-                        // catch then swallows it, leaving isNgfsDrive at its previous value for
-                        // this instance.
-                        lockState = int.Parse((string)objectInfo["lockState"]);
 
                         isNgfsDrive = isNgFsDrive(fileName);
                     }
@@ -726,9 +727,8 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                     objectInfo["hasWriteAccess"] = bool.Parse(globalObject["HasWriteAccess"].InnerText.Trim());
                 }
                 catch (Exception ex) {
-                    // A missing or unparsable HasWriteAccess is stored as a string, so a later
-                    // cast to bool throws.
-                    objectInfo["hasWriteAccess"] = "";
+                    // A missing or unparsable HasWriteAccess means no write access.
+                    objectInfo["hasWriteAccess"] = false;
                 }
                 
             }
@@ -863,6 +863,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                 textKeys.Add("velrito.winclient.shellcontextmenu.Edit", "");
                 textKeys.Add("velrito.winclient.shellcontextmenu.Lock", "");
                 textKeys.Add("velrito.winclient.shellcontextmenu.UnLock", "");
+                textKeys.Add("velrito.winclient.shellcontextmenu.Link", "");
 
                 // The keys are copied into an array in hashtable order, and the service answer is
                 // matched by index, so texts must come back in the same order as keys.
