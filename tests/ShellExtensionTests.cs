@@ -42,7 +42,7 @@ public class ShellExtensionTests
     /// </summary>
     string invoke(string user, string path, string text)
     {
-        popup(user, path);
+        fixture.user(user);
         int start = fixture.lines.Count;
         foreach (MenuEntry item in Helpers.GetMenuItems(Program.query(extension, new string[] { path }).handle)) {
             if ((item.flags & MFMENU.MF_POPUP) != 0) {
