@@ -71,7 +71,7 @@ public class ClientExecuteUtilsTests
         Assert.Equal("http://127.0.0.1:8080/portal/", result["ssoPortalUrl"]);
         Assert.Equal("browser client: http://127.0.0.1:8080/portal/" + page + " (640x480, \"Titel\", anna)", fixture.waitFor(start, "browser client:"));
         Assert.NotNull(fixture.waitFor(start, "browser client: http://127.0.0.1:8080/portal/second.do"));
-        Assert.Single(fixture.lines.GetRange(start, fixture.lines.Count - start).FindAll(l => l.StartsWith("getSSOPortalUrl")));
+        Assert.Single(fixture.since(start).FindAll(l => l.StartsWith("getSSOPortalUrl")));
     }
 
     [Fact]
@@ -87,7 +87,7 @@ public class ClientExecuteUtilsTests
         Assert.Equal("error", result["status"]);
         Assert.NotNull(result["errorText"]);
         Assert.NotNull(fixture.waitFor(start, "object:getIdsFromFullPath"));
-        Assert.DoesNotContain(fixture.lines.GetRange(start, fixture.lines.Count - start), l => l.StartsWith("browser client:"));
+        Assert.DoesNotContain(fixture.since(start), l => l.StartsWith("browser client:"));
     }
 
     [Fact]

@@ -68,6 +68,11 @@ public class ServiceFixture : IDisposable
         return null;
     }
 
+    public List<string> since(int index)
+    {
+        lock (lines) return lines.GetRange(index, lines.Count - index);
+    }
+
     public void user(string name)
     {
         File.WriteAllText(Path.Combine(ClientExecuteUtilsClass.getAppPath(), ".winclient.user"), name);
