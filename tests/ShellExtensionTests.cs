@@ -19,22 +19,30 @@ public class ShellExtensionTests
     }
 
     /// <summary>
-    /// The popup's entries after Explorer's right-click on paths as the user, "-" after a greyed
-    /// one; null when the menu got no popup.
+    /// The popup's entries after Explorer's right-click on paths as the user; none when the menu
+    /// got no popup.
     /// </summary>
-    string popup(string user, params string[] paths)
+    MenuEntry[] entries(string user, string[] paths)
     {
         fixture.user(user);
         foreach (MenuEntry item in Helpers.GetMenuItems(Program.query(extension, paths).handle)) {
             if ((item.flags & MFMENU.MF_POPUP) != 0) {
-                string entries = "";
-                foreach (MenuEntry entry in Helpers.GetMenuItems(item.id)) {
-                    entries += entry.text + ((entry.flags & MFMENU.MF_GRAYED) != 0 ? "-|" : "|");
-                }
-                return entries;
+                return Helpers.GetMenuItems(item.id);
             }
         }
-        return null;
+        return new MenuEntry[0];
+    }
+
+    /// <summary>
+    /// The popup's entry texts, "-" after a greyed one; null when the menu got no popup.
+    /// </summary>
+    string popup(string user, params string[] paths)
+    {
+        string texts = null;
+        foreach (MenuEntry entry in entries(user, paths)) {
+            texts += entry.text + ((entry.flags & MFMENU.MF_GRAYED) != 0 ? "-|" : "|");
+        }
+        return texts;
     }
 
     /// <summary>
@@ -42,14 +50,9 @@ public class ShellExtensionTests
     /// </summary>
     string invoke(string user, string path, string text)
     {
-        fixture.user(user);
         int start = fixture.lines.Count;
-        foreach (MenuEntry item in Helpers.GetMenuItems(Program.query(extension, new string[] { path }).handle)) {
-            if ((item.flags & MFMENU.MF_POPUP) != 0) {
-                foreach (MenuEntry entry in Helpers.GetMenuItems(item.id)) {
-                    if (entry.text == text) Program.invoke(extension, entry.id);
-                }
-            }
+        foreach (MenuEntry entry in entries(user, new string[] { path })) {
+            if (entry.text == text) Program.invoke(extension, entry.id);
         }
         return fixture.waitFor(start, "browser client:");
     }
