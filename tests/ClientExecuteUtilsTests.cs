@@ -40,6 +40,10 @@ public class ClientExecuteUtilsTests
         Hashtable result = utils.callClientExecuteWithStatusWindow(textRequest(), "system:getText");
         Assert.Equal("ok", result["status"]);
         Assert.Equal(new string[] { "Sperren", "no.such.key" }, (string[])result["texts"]);
+        // Two calls take both of the host's connections unless each gives its own back.
+        utils.callClientExecuteWithStatusWindow(textRequest(), "system:getText");
+        utils.timeout = 2000;
+        Assert.Equal("ok", utils.callClientExecuteFunction(textRequest(), "system:getText")["status"]);
     }
 
     [Fact]
@@ -65,11 +69,11 @@ public class ClientExecuteUtilsTests
     {
         int start = fixture.lines.Count;
         string page = "search.do?q=Müller & Söhne+1%";
-        Hashtable result = utils.startWindowsBrowserClient(page, "anna", 640, 480, "Titel");
+        Hashtable result = utils.startWindowsBrowserClient(page, "anna", 640, 480, "Titel & Co #1 =");
         utils.startWindowsBrowserClient("second.do", "anna", 640, 480, "Titel");
         Assert.Equal("ok", result["status"]);
         Assert.Equal("http://127.0.0.1:8080/portal/", result["ssoPortalUrl"]);
-        Assert.Equal("browser client: http://127.0.0.1:8080/portal/" + page + " (640x480, \"Titel\", anna)", fixture.waitFor(start, "browser client:"));
+        Assert.Equal("browser client: http://127.0.0.1:8080/portal/" + page + " (640x480, \"Titel & Co #1 =\", anna)", fixture.waitFor(start, "browser client:"));
         Assert.NotNull(fixture.waitFor(start, "browser client: http://127.0.0.1:8080/portal/second.do"));
         Assert.Single(fixture.since(start).FindAll(l => l.StartsWith("getSSOPortalUrl")));
     }

@@ -67,6 +67,7 @@ public class ShellExtensionTests
         Assert.Equal(MFMENU.MF_SEPARATOR, items[6].flags);
         Assert.Equal("Dokumentenablage", items[7].text);
         Assert.NotEqual(IntPtr.Zero, items[7].bitmapUnchecked);
+        Assert.Equal(items[7].bitmapUnchecked, Helpers.GetMenuItems(Program.query(extension, new string[] { unlocked }).handle)[7].bitmapChecked);
         Assert.Equal(MFMENU.MF_SEPARATOR, items[9].flags);
 
         string locked = fixture.document("locked.txt", "1", "true");

@@ -68,10 +68,10 @@ namespace velrito.winclient.ClientExecuteUtils
                     if (parameterValue is String)
                     {
                         String value = (String)parameter[key];
-                        // Parameters are appended raw, neither key nor value is encoded, so a '&',
-                        // '=' or "||" inside a value changes how the query is split. The same key
-                        // may repeat, since every pair is sent as its own "p" entry.
-                        url = url + delimeter + "p=" + key + "||" + parameterValue;
+                        // Only '&', '#' and '=' in a value are escaped, so an already encoded value
+                        // such as the page goes out unchanged. The same key may repeat, since
+                        // every pair is sent as its own "p" entry.
+                        url = url + delimeter + "p=" + key + "||" + escapeValue(value);
                         delimeter = "&";
                     }
                     else
@@ -81,7 +81,7 @@ namespace velrito.winclient.ClientExecuteUtils
                         String[] values = (String[])parameter[key];
                         foreach (String value in values)
                         {
-                            url = url + delimeter + "p=" + key + "[]||" + value;
+                            url = url + delimeter + "p=" + key + "[]||" + escapeValue(value);
                             delimeter = "&";
                         }
                     }
@@ -227,7 +227,7 @@ namespace velrito.winclient.ClientExecuteUtils
                     if (parameterValue is String)
                     {
                         String value = (String)parameter[key];
-                        url = url + delimeter + "p=" + key + "||" + parameterValue;
+                        url = url + delimeter + "p=" + key + "||" + escapeValue(value);
                         delimeter = "&";
                     }
                     else
@@ -235,7 +235,7 @@ namespace velrito.winclient.ClientExecuteUtils
                         String[] values = (String[])parameter[key];
                         foreach (String value in values)
                         {
-                            url = url + delimeter + "p=" + key + "[]||" + value;
+                            url = url + delimeter + "p=" + key + "[]||" + escapeValue(value);
                             delimeter = "&";
                         }
                     }
@@ -256,6 +256,9 @@ namespace velrito.winclient.ClientExecuteUtils
                     throw (e);
                 }
                 Stream stream = response.GetResponseStream();
+                // One decoder for all blocks, so a character split between two blocks stays whole.
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] charBuffer = new char[Encoding.UTF8.GetMaxCharCount(byteBuffer.Length)];
 
                 int bytetaken = -1;
                 string byteGrabbed;
@@ -266,18 +269,17 @@ namespace velrito.winclient.ClientExecuteUtils
                     {
                         Console.WriteLine("reading...");
                         // The body is read in 1024-byte blocks until Read returns 0; a
-                        // WebException during a read leaves bytetaken at -1 and ends the loop with
-                        // what was read so far.
+                        // WebException during a read makes the whole call an error result.
                         bytetaken = stream.Read(byteBuffer, 0, byteBuffer.Length);
                         Console.WriteLine("read: "+bytetaken);
                     }
                     catch (WebException e)
                     {
+                        throw (e);
                     }
                     if (bytetaken > 0) {
-                        // Each block is decoded as ASCII on its own, so any non-ASCII byte becomes
-                        // '?' unlike the UTF-8 reading in callClientExecuteFunction.
-                        byteGrabbed = Encoding.ASCII.GetString(byteBuffer, 0, bytetaken);
+                        // The reply is UTF-8, as in callClientExecuteFunction.
+                        byteGrabbed = new String(charBuffer, 0, decoder.GetChars(byteBuffer, 0, bytetaken, charBuffer, 0));
                         buffer.Append(byteGrabbed);
                     } 
                     else if (bytetaken <= 0) 
@@ -285,6 +287,8 @@ namespace velrito.winclient.ClientExecuteUtils
                         break;
                     }
                 }                
+                stream.Close();
+                response.Close();
 
                 String[] lines = (buffer.ToString()).Split('\n');
                 if (lines != null)
@@ -419,9 +423,13 @@ namespace velrito.winclient.ClientExecuteUtils
                 parameter.Add("height", "" + height);
                 parameter.Add("title", title);
                 parameter.Add("userName", userName);
-                // The result of starting the browser is not returned; the caller only sees the
-                // outcome of the portal URL lookup.
-                callClientExecuteFunction(parameter, "system:startBrowserClient");
+                // The caller sees the outcome of the portal URL lookup, unless starting the
+                // browser fails; then that failure is returned.
+                Hashtable startResult = callClientExecuteFunction(parameter, "system:startBrowserClient");
+                if (!"ok".Equals(startResult["status"]))
+                {
+                    return startResult;
+                }
             }
             return result;
         }
@@ -429,6 +437,14 @@ namespace velrito.winclient.ClientExecuteUtils
         public String getInstallPath()
         {
             return installPath;
+        }
+
+        /// <summary>
+        /// Escapes the characters that would split or cut the query.
+        /// </summary>
+        private static String escapeValue(String value)
+        {
+            return ("" + value).Replace("&", "%26").Replace("#", "%23").Replace("=", "%3D");
         }
 
         public String encode(String s)

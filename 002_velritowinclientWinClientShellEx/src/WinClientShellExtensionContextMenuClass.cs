@@ -27,6 +27,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
         static bool textKeysInitialized = false;
         static Hashtable timeoutTable = new Hashtable();
         static Hashtable hasMountTable = new Hashtable();
+        static IntPtr menuBitmap = IntPtr.Zero;
         public static object logLock = new object();
 
 		const int S_OK        = 0x00000000;
@@ -191,8 +192,8 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                 // from idCmdFirst.
                 counter = 1;
                 HMenu hMenuAgceptIt = Helpers.CreatePopupMenu();
-                // The idents values are cast to bool straight away; an ident the service did not
-                // answer for is null, the cast throws, and Explorer gets no menu.
+                // The idents values are cast to bool straight away; when the service call fails,
+                // every ident comes back false.
                 if (isFile && (! isMultiple) && (bool) idents["PDFView"])  {
                     menuIdConvertToPDF = counter++;
                     Helpers.AppendMenu(hMenuAgceptIt, MFMENU.MF_UNCHECKED, new IntPtr(idCmdFirst + menuIdConvertToPDF), getText("velrito.winclient.shellcontextmenu.ConvertToPdf"));
@@ -246,15 +247,24 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                 }
                 
                 if (counter > 1) {
-                    Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                    string[] names = assembly.GetManifestResourceNames();
-                    string iconPath = assembly.GetName().Name + ".d4w.ico";
-                    Stream iconStream = assembly.GetManifestResourceStream(iconPath);
-                    Bitmap iconBitmap = new Bitmap((Bitmap) Bitmap.FromStream(iconStream));
+                    // The bitmap handle is made once and kept for the process: the menus use it
+                    // without taking it over, so it must outlive each of them.
+                    if (menuBitmap == IntPtr.Zero) {
+                        Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+                        string[] names = assembly.GetManifestResourceNames();
+                        string iconPath = assembly.GetName().Name + ".d4w.ico";
+                        Stream iconStream = assembly.GetManifestResourceStream(iconPath);
+                        Bitmap streamBitmap = (Bitmap) Bitmap.FromStream(iconStream);
+                        Bitmap iconBitmap = new Bitmap(streamBitmap);
+                        menuBitmap = iconBitmap.GetHbitmap();
+                        iconBitmap.Dispose();
+                        streamBitmap.Dispose();
+                        iconStream.Close();
+                    }
                     // The same icon is set for the checked and unchecked state of the entries at
                     // positions 7 and 8, by position.
-                    Helpers.SetMenuItemBitmaps(hMenu, 7, MFMENU.MF_POPUP | MFMENU.MF_BYPOSITION, iconBitmap.GetHbitmap(), iconBitmap.GetHbitmap());
-                    Helpers.SetMenuItemBitmaps(hMenu, 8, MFMENU.MF_POPUP | MFMENU.MF_BYPOSITION, iconBitmap.GetHbitmap(), iconBitmap.GetHbitmap());
+                    Helpers.SetMenuItemBitmaps(hMenu, 7, MFMENU.MF_POPUP | MFMENU.MF_BYPOSITION, menuBitmap, menuBitmap);
+                    Helpers.SetMenuItemBitmaps(hMenu, 8, MFMENU.MF_POPUP | MFMENU.MF_BYPOSITION, menuBitmap, menuBitmap);
                 }
 
             }
@@ -453,23 +463,26 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
             bool erg = false;
             string user = getUser();
             
-            if (hasMountTable.ContainsKey(user + "_" + root)) {
-                erg = bool.Parse((string) hasMountTable[user + "_" + root]);
-            }
-            else {
-                getClientExecuteUtils();
-                
-                
-                Hashtable ht = new Hashtable();
-                ht.Add("mountTo", root);
-                ht.Add("userName", user);
-                
-                Hashtable erg2 = clientExecuteUtils.callClientExecuteFunction(ht, "object:hasMount");
-                // Any answer other than the string "true" counts as not mounted.
-                if (erg2["hasMount"].Equals("true")) {
-                    erg = true;
+            // Explorer's threads share the table, so the check and the add happen under its lock.
+            lock (hasMountTable) {
+                if (hasMountTable.ContainsKey(user + "_" + root)) {
+                    erg = bool.Parse((string) hasMountTable[user + "_" + root]);
                 }
-                hasMountTable.Add(user + "_" + root, "" + erg);
+                else {
+                    getClientExecuteUtils();
+                    
+                    
+                    Hashtable ht = new Hashtable();
+                    ht.Add("mountTo", root);
+                    ht.Add("userName", user);
+                    
+                    Hashtable erg2 = clientExecuteUtils.callClientExecuteFunction(ht, "object:hasMount");
+                    // Any answer other than the string "true" counts as not mounted.
+                    if (erg2["hasMount"].Equals("true")) {
+                        erg = true;
+                    }
+                    hasMountTable.Add(user + "_" + root, "" + erg);
+                }
             }
             return erg;
         }
@@ -935,8 +948,8 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                 getClientExecuteUtils();
                 ht.Add("identifiers", searchIdents);
                 Hashtable ret =  clientExecuteUtils.callClientExecuteFunction(ht, "system:hasParameterAccessIdentifiers");
-                // On a status other than ok the uncached idents are missing from the result, so
-                // callers that cast them to bool get a null and an exception.
+                // On a status other than ok the uncached idents count as not granted for this
+                // call and stay uncached, so the next call asks again.
                 if (ret["status"].Equals("ok")) {
                     string hasIdents = (string) ret["hasIdentifiers"];
                     string[] retIdents = hasIdents.Split(',');
@@ -948,6 +961,11 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                         paiIdents[user + "_" + currIdent] = bool.Parse(retIdents[i]);
                     }
                 }
+                else {
+                    foreach (string currIdent in foundIdents) {
+                        erg[currIdent] = false;
+                    }
+                }
             }
             return erg;
         }
@@ -955,6 +973,8 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
         private bool isConnected() {
             bool isConnected = false;
             try {
+            // Explorer's threads share the table, so the check and the add happen under its lock.
+            lock (timeoutTable) {
                 log( "");
             log( "isConnected");
             Hashtable ht = new Hashtable();
@@ -1010,6 +1030,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                     timeoutTable.Remove(userName + "_conn");
                 }
                 timeoutTable.Add(userName + "_conn", "" + isConnected);
+            }
             }
             }
             catch (Exception ex) {
