@@ -354,7 +354,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                 log ("hKeyProgID: " + hKeyProgID);
                 
                 try {
-                    if (pidlFolder != (IntPtr)0) {
+                    if (pidlFolder != IntPtr.Zero) {
                         StringBuilder path = new StringBuilder(260);
                         SHGetPathFromIDList(pidlFolder, path);
                         string physicalPath = path.ToString();
@@ -377,7 +377,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                     isFolder = false;
                     
 
-                    if (lpdobj != (IntPtr)0) {
+                    if (lpdobj != IntPtr.Zero) {
                         
                         m_dataObject = (ShellLib.IDataObject) Marshal.GetObjectForIUnknown(lpdobj);
 
@@ -506,8 +506,8 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
 		
         /// <summary>
         /// The overlay is shown for a file whose side file reports a non-zero lockState; returning
-        /// 0 (S_OK) means the overlay applies and 1 (S_FALSE) means it does not. Folders and
-        /// devices are skipped before any file access.
+        /// S_OK means the overlay applies and S_FALSE means it does not. Folders and devices are
+        /// skipped before any file access.
         /// </summary>
         public int IsMemberOf(string path, uint attributes)
         {
@@ -533,9 +533,9 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
             int state = int.Parse((string)objectInfo["lockState"]);
             log ("Icon: lockState: " + state);
             if (state == 0) {
-                return 1;
+                return S_FALSE;
             }
-            return 0;
+            return S_OK;
         }
 
         public int GetOverlayInfo(IntPtr iconFileBuffer, int iconFileBufferSize, out int iconIndex, out uint flags)
@@ -559,7 +559,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
             // The flag 0x1 (ISIOI_ICONFILE) says the icon file field is valid; index 0 selects the
             // first icon in locked.ico.
             flags = 0x00000001;
-            return 0;
+            return S_OK;
         }
         
         public int GetPriority(out int priority)
@@ -568,7 +568,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
 
             // 0 is the highest overlay priority.
             priority = 0;
-            return 0;
+            return S_OK;
         }
         
         #endregion
@@ -990,11 +990,10 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                     log ( "remembered: " + isConnected);
                 }
             }
-            long now = DateTime.Now.Ticks/10000;
+            long now = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             log ( "difference: " + (now - entry));
-            // The connection state is cached per user for 60000 ms; the tick count divided by
-            // 10000 gives milliseconds. With no entry yet, entry stays 0, so the difference is
-            // huge and the first call always asks the service.
+            // The connection state is cached per user for 60000 ms. With no entry yet, entry stays
+            // 0, so the difference is huge and the first call always asks the service.
             if (((now - entry) > 60000)) {
                 log("making request");
                 if (timeoutTable.ContainsKey(userName)) {
