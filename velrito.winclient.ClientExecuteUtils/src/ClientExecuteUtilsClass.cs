@@ -87,8 +87,6 @@ namespace velrito.winclient.ClientExecuteUtils
                     }
                 }
 
-                StringBuilder buffer = new StringBuilder();
-
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 // noTimeout overrides the field; otherwise the field is applied only when it is
                 // not -1, and the request default stays in place.
@@ -449,14 +447,12 @@ namespace velrito.winclient.ClientExecuteUtils
 
         public String encode(String s)
         {
-            String url = HttpUtility.UrlEncode(s, Encoding.GetEncoding("latin1"));
-            return url;
+            return HttpUtility.UrlEncode(s, Encoding.GetEncoding("latin1"));
         }
 
 	public String encodeAsUTF8(String s)
 	{
-		String url = HttpUtility.UrlEncode(s, Encoding.UTF8);
-        return url;
+		return HttpUtility.UrlEncode(s, Encoding.UTF8);
 	}
 
 	public static String getUserName()

@@ -146,7 +146,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                 }
                 else if (pscid.pid == 1) {
                     if (objectInfo.ContainsKey("description")) {
-                        pvarData = (string) objectInfo["description"];
+                        pvarData = objectInfo["description"];
                     }
                     else {
                         pvarData = "";
@@ -251,7 +251,6 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                     // without taking it over, so it must outlive each of them.
                     if (menuBitmap == IntPtr.Zero) {
                         Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                        string[] names = assembly.GetManifestResourceNames();
                         string iconPath = assembly.GetName().Name + ".d4w.ico";
                         Stream iconStream = assembly.GetManifestResourceStream(iconPath);
                         Bitmap streamBitmap = (Bitmap) Bitmap.FromStream(iconStream);
@@ -796,8 +795,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
         }
         private void doLink(string fileName) {
             getClientExecuteUtils();
-            string objectsToLink ="";
-            objectsToLink = getClipboardFiles();
+            string objectsToLink = getClipboardFiles();
             string query = "&p=inputFile||" + clientExecuteUtils.encodeAsUTF8(fileName);
             query = query + "&p=objectsToLink||" + clientExecuteUtils.encodeAsUTF8(objectsToLink);
             string url = "showSSOStatusWindow.do?message=Linking objects....&" +
@@ -817,7 +815,6 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                     // Only the FileDrop format is used. Several paths are joined with "?", which
                     // cannot occur in a Windows path.
                     if (formats[i].ToLower().Equals("filedrop") && obj is Array) {
-                        string[] arrObj = (string[]) obj;
                         foreach (string s in (string[])obj)	{
                             erg = erg + add + s;
                             add="?";
@@ -909,7 +906,6 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
             }
         }
         private bool hasParameterAccessIdentifiers(string ident) {
-            string user = getUser();
             string[] idents = {ident};
             Hashtable erg = hasParameterAccessIdentifiers(idents);
             return (bool) erg[ident];
@@ -935,8 +931,8 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
                 // ident + user vorsetzen
                 string identKey = user + "_" + idents[i];
                 if (paiIdents.ContainsKey(identKey)) {
-                    log("hasIdent,cached: " + idents[i] + "=" + ((bool)paiIdents[identKey]));
-                    erg[idents[i]] = (bool)paiIdents[identKey];
+                    log("hasIdent,cached: " + idents[i] + "=" + paiIdents[identKey]);
+                    erg[idents[i]] = paiIdents[identKey];
                 }
                 else {
                     searchIdents = searchIdents + add + idents[i];
@@ -981,8 +977,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
             string userName = getUserName();
             long entry = 0;
             if (timeoutTable.ContainsKey(userName)) {
-                string test = (string) timeoutTable[userName];
-                entry = long.Parse(test);
+                entry = long.Parse((string) timeoutTable[userName]);
                 log("contains username: " + entry);
                 if (timeoutTable.ContainsKey(userName + "_conn")) {
                     string conn = (string) timeoutTable[userName + "_conn"];
