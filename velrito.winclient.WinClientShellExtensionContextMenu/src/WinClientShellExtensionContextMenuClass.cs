@@ -10,7 +10,7 @@ using System.EnterpriseServices.Internal;
 using System.Reflection;
 using System.Xml;
 using Microsoft.Win32;
-using velrito.winclient.ClientExecuteUtils; // see ClientExecuteUtils Assenmly
+using velrito.winclient.ClientExecuteUtils; // see ClientExecuteUtils Assembly
 
 using ShellLib;
 
@@ -72,7 +72,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
         /// </summary>
         public override int Initialize(LPCSHCOLUMNINIT psci) {
             log ("Initialize: " + psci.wszFolder);
-            if (isNgFsDrive2(psci.wszFolder)) {
+            if (isNgFsDriveByMarker(psci.wszFolder)) {
                 colInfoIsNgDrive = true;
                 return S_OK;
             }
@@ -491,7 +491,7 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
         /// Quick check without the service: a drive counts as a document drive when its root holds
         /// the marker file .$CONN_INFO$.$$$.
         /// </summary>
-        bool isNgFsDrive2(string path) {
+        bool isNgFsDriveByMarker(string path) {
             
             DirectoryInfo di = new DirectoryInfo(path);
             string root = di.Root.Name;
@@ -580,30 +580,30 @@ namespace velrito.winclient.WinClientShellExtensionContextMenu
         /// </summary>
         private static RegistryKey createKey( RegistryKey rootClass, string key, string subKey) {
             string[] keys=key.Split('\\');
-            int c;
-            c = keys.Length;
-            RegistryKey x;
+            int keyCount;
+            keyCount = keys.Length;
+            RegistryKey partKey;
             
-            string tempStr1 = "",
-                tempStr2 = "", 
-                tempStr3 = "";
-            for (int i=0;i<c;++i) {
-                tempStr1+= tempStr2 + keys[i];
-                tempStr2 = "\\";
+            string path = "",
+                separator = "", 
+                parentPath = "";
+            for (int i=0;i<keyCount;++i) {
+                path+= separator + keys[i];
+                separator = "\\";
                 
-                x = rootClass.OpenSubKey(tempStr1, false);
-                if (x==null) {
-                    // tempStr3 holds the parent path already known to exist; on the first part it
+                partKey = rootClass.OpenSubKey(path, false);
+                if (partKey==null) {
+                    // parentPath holds the parent path already known to exist; on the first part it
                     // is empty, which opens the root itself.
-                    x = rootClass.OpenSubKey(tempStr3, true);
-                    x.CreateSubKey(keys[i]);
+                    partKey = rootClass.OpenSubKey(parentPath, true);
+                    partKey.CreateSubKey(keys[i]);
                 }
-                x.Close(); 
-                tempStr3 = tempStr1;
+                partKey.Close(); 
+                parentPath = path;
             }
-            x = rootClass.OpenSubKey(key, true);
-            RegistryKey UD=x.CreateSubKey(subKey);
-            x.Close();
+            partKey = rootClass.OpenSubKey(key, true);
+            RegistryKey UD=partKey.CreateSubKey(subKey);
+            partKey.Close();
             return UD;
         }
 
